@@ -1,0 +1,13 @@
+namespace Nortatra.Loodsman.NotificationService.Core.Common
+{
+    /// <summary>
+    /// Folder names are joined under the common application data folder to build the log path.
+    /// </summary>
+    class Consts
+    {
+        public const string MANUFACTURE_FOLDER = "Nortatra";
+        public const string APP_FOLDER = "Loodsman.NotificationService";
+        public const string SERVICE_NAME = "LoodsmanMessаngers";
+        public const string PLUGIN_SETTINGS_FILENAME = "Nortatra.Loodsman.NotificationService.Settings.xml";
+    }
+}
