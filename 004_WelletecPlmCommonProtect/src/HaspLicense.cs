@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using Welletec.Plm.Common.Protect.HASP;
 
 namespace Welletec.Plm.Common.Protect
 {

@@ -75,14 +75,14 @@ namespace Nortatra.Loodsman.NotificationService.WinService
         protected override void OnStart(string[] args)
         {
             EventLog.WriteEntry($"Start {Constants.SERVICE_NAME}", EventLogEntryType.Information);
-            string err;
+            Exception err;
             try
             {
                 // The licence is taken first, so settings, plugins and the database connection are
                 // only set up once it is held.
                 if (!Licence.Lock(out err))
                 {
-                    throw new UnauthorizedAccessException(err);
+                    throw new UnauthorizedAccessException(err?.Message, err);
                 }
 
                 _settingsProvider = new SettingsProvider();
@@ -119,12 +119,12 @@ namespace Nortatra.Loodsman.NotificationService.WinService
         {
             try
             {
-                string err;
+                Exception err;
                 // Releases the licence taken in OnStart; a failure is logged instead of stopping
                 // shutdown.
                 if (!Licence.UnLock(out err))
                 {
-                    throw new UnauthorizedAccessException(err);
+                    throw new UnauthorizedAccessException(err?.Message, err);
                 }
                 EventLog.WriteEntry($"Stop {Constants.SERVICE_NAME}", EventLogEntryType.Information);
             }

@@ -34,8 +34,8 @@ namespace Nortatra.Loodsman.NotificationService.Core.Common
             {
                 FileName = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                        Consts.MANUFACTURE_FOLDER,
-                        Consts.APP_FOLDER,
+                        Constants.MANUFACTURE_FOLDER,
+                        Constants.APP_FOLDER,
                         "Log.log")
             };
 

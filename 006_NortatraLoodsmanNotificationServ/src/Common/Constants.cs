@@ -1,9 +1,9 @@
-namespace Nortatra.Loodsman.NotificationService.Core.Common
+namespace Nortatra.Loodsman.NotificationService.Core
 {
     /// <summary>
     /// Folder names are joined under the common application data folder to build the log path.
     /// </summary>
-    class Consts
+    public class Constants
     {
         public const string MANUFACTURE_FOLDER = "Nortatra";
         public const string APP_FOLDER = "Loodsman.NotificationService";
