@@ -90,7 +90,7 @@ namespace Nortatra.Loodsman.Telegram.Bot.Controllers
                 _logger.LogInformation("Get message data");
 
                 // Получение симметричного ключа
-                var symmetricKey = TempData["skey"].ToString();
+                var symmetricKey = TempData["skey"]?.ToString();
 
                 if (string.IsNullOrEmpty(symmetricKey))
                 {

@@ -16,5 +16,9 @@ namespace Nortatra.Loodsman.Telegram.Bot.Common.Models
         /// </summary>
         public string ProxySecurePassword { get; set; }
         public int ListenPort { get; set; }
+        /// <summary>
+        /// Address of the Bot API server; empty means Telegram's own server.
+        /// </summary>
+        public string BaseUrl { get; set; }
     }
 }

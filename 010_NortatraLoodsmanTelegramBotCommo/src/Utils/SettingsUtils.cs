@@ -21,6 +21,8 @@ namespace Nortatra.Loodsman.Telegram.Bot.Common.Utils
                 // The file must already exist and hold a JSON object; any other top-level sections
                 // are read here so the rewrite keeps them.
                 dynamic json = JObject.Parse(File.ReadAllText(settingsPath));
+                // BaseUrl is not asked by the configuration console: one already in the file is kept.
+                botSettings.BaseUrl = botSettings.BaseUrl ?? (string)json.Telegram?.BaseUrl;
                 dynamic settings = JObject.Parse(JsonConvert.SerializeObject(botSettings));
                 // Replaces the whole "Telegram" section, so keys not in BotSettings are dropped.
                 json.Telegram = settings;
