@@ -83,7 +83,8 @@ namespace Nortatra.Pilot.Telegram.Bot
             var message = update.Message;
             if (message == null) return;
 
-            if (message.Contact == null)
+            // Only the user's own contact subscribes them.
+            if (message.Contact == null || message.Contact.UserId != message.From?.Id)
             {
                 var keyboard = new ReplyKeyboardMarkup(KeyboardButton.WithRequestContact("Share contact")) { ResizeKeyboard = true, OneTimeKeyboard = true };
                 await client.SendMessage(message.Chat.Id, "Share your contact to receive notifications.", replyMarkup: keyboard, cancellationToken: cancellationToken);
