@@ -105,10 +105,11 @@ namespace Nortatra.Loodsman.Telegram.Bot
                 replyMarkup: keyboard, cancellationToken: cancellationToken);
         }
 
-        private Task HandleError(ITelegramBotClient client, Exception exception, HandleErrorSource source, CancellationToken cancellationToken)
+        private async Task HandleError(ITelegramBotClient client, Exception exception, HandleErrorSource source, CancellationToken cancellationToken)
         {
             _logger.LogError(exception, "Telegram error ({Source})", source);
-            return Task.CompletedTask;
+            // The receiver polls again at once: wait a little while the server cannot be reached
+            await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken).ContinueWith(t => { });
         }
 
         private static string Digits(string phone)

@@ -43,6 +43,7 @@ namespace Nortatra.Loodsman.Telegram.Bot.Configuration
                 SaveSettings(botSettings);
                 return;
             }
+            botSettings.UseProxy = true;
             botSettings.ProxyAddress = GetProperty("Proxy address: ");
             int proxyPort;
             while (!int.TryParse(GetProperty("Proxy port: "), out proxyPort)) { }
@@ -63,6 +64,7 @@ namespace Nortatra.Loodsman.Telegram.Bot.Configuration
                 SaveSettings(botSettings);
                 return;
             }
+            botSettings.ProxyAuthRequired = true;
             botSettings.ProxyUser = GetProperty("Proxy user: ");
             // The password is kept only in its encrypted form.
             botSettings.ProxySecurePassword = GetPasswordProperty("Proxy password: ").EncryptAes();
