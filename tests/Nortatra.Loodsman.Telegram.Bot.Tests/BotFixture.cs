@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Nortatra.Loodsman.Telegram.Bot.Common.Models;
@@ -54,6 +55,8 @@ namespace Nortatra.Loodsman.Telegram.Bot.Tests
             await Host.StopAsync();
             Host.Dispose();
             await _api.StopAsync();
+            SqliteConnection.ClearAllPools();
+            File.Delete(_db);
         }
 
         public async Task QueueUpdate(string json)
