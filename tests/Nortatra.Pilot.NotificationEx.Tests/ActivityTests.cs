@@ -53,9 +53,7 @@ namespace Nortatra.Pilot.NotificationEx.Tests
         {
             var backend = Data.Backend();
             var ctx = new ResolverContext(DChange.NChange(null, Data.Task("t")), Data.Ivan);
-            var activity = Data.Params(TargetType.Source,
-                ("subscribers", "[\"new.attr.executor.person.id\", \"new.subscribers.id\", \"initiatingPerson.id\"]"),
-                ("ignoreList", "[\"initiatingPerson.id\"]"));
+            var activity = Data.Params(TargetType.Source, ("subscribers", "[\"new.attr.executor.person.id\", \"new.subscribers.id\", \"initiatingPerson.id\"]"), ("ignoreList", "[\"initiatingPerson.id\"]"));
 
             var subscribers = activity.GetStringCollection("subscribers").SelectMany(p => PathResolver.Resolve<int>(p, ctx, backend));
             var ignored = activity.GetStringCollection("ignoreList").SelectMany(p => PathResolver.Resolve<int>(p, ctx, backend));

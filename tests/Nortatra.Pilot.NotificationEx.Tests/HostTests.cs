@@ -19,8 +19,7 @@ using Xunit;
 
 namespace Nortatra.Pilot.NotificationEx.Tests
 {
-    // The activity as the server creates it, its add-ons from Plugins beside it, their consoles, and a
-    // bot or proxy on 127.0.0.1 that records what is posted.
+    // The activity, its add-ons from Plugins, their consoles; a bot or proxy on 127.0.0.1 records posts.
     public class HostTests
     {
         private static readonly string Dir = Path.GetDirectoryName(typeof(SendNotificationsEx).Assembly.Location);
@@ -56,8 +55,7 @@ namespace Nortatra.Pilot.NotificationEx.Tests
 
         private static void Stop(TcpListener listener, string settings)
         {
-            listener.Stop();
-            File.Delete(settings);
+            listener.Stop(); File.Delete(settings);
         }
 
         // Answers a request with 200 (a proxy first asks for Basic credentials) and gives its text, or null.
@@ -109,7 +107,6 @@ namespace Nortatra.Pilot.NotificationEx.Tests
             var activity = Data.Params(TargetType.Source, ("subscribers", "[\"new.subscribers.id\"]"), ("message", "{new.attr.name}"), ("sourceTypes", "[]"), ("target", ""), ("ignoreList", "[]"));
             var evt = new AutomationEventContext { Source = task, InitiatingPerson = Data.Ivan, Changes = new[] { DChange.NChange(null, task) } };
             var before = LogCount("License check error");
-
             Assert.False(ProtectionVerification.Verify());
             await new SendNotificationsEx().RunAsync(null, Data.Backend().Add(task), activity, evt);
 
