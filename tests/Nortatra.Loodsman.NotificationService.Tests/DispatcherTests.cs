@@ -41,10 +41,10 @@ namespace Nortatra.Loodsman.NotificationService.Tests
             using (new FileBackup(ServiceSettingsFile))
             using (new FileBackup(AddonSettingsFile))
             {
-                new SettingsProvider().SaveSettings(new ServiceSettings { QueueName = "loodsman-tests", DbName = "TestDb" });
+                var queueName = "loodsman-tests-" + Guid.NewGuid().ToString("N");
+                new SettingsProvider().SaveSettings(new ServiceSettings { QueueName = queueName, DbName = "TestDb" });
                 File.WriteAllText(AddonSettingsFile, "<AddonSettings><BotUrl>" + bot.Url + "</BotUrl></AddonSettings>");
-                // Left-over messages of an earlier run name users unknown to this run, so they notify no one.
-                var queue = new MessageQueue(@".\Private$\loodsman-tests");
+                var queue = new MessageQueue(@".\Private$\" + queueName);
                 var ann = new LoodsmanUserInfo { IntId = 1, GuidId = Guid.NewGuid(), Name = "ann" };
                 var bob = new LoodsmanUserInfo { IntId = 2, GuidId = Guid.NewGuid(), Name = "bob" };
                 new MessageQueueDispatcher(new SettingsProvider(), new LoodsmanUserDirectory(new[] { ann, bob }), new PluginContainer());
