@@ -1,5 +1,6 @@
 -- One user of the data system by GUID. SqlLoodsmanService puts the GUID string (checked by
--- Guid.TryParse) in place of @guidId; the column names follow the fields of the server's user list.
+-- Guid.TryParse) in place of the placeholder in the WHERE clause; the table and column names follow
+-- the fields of the application server's user list (_ID, _GUID, _NAME, ...).
 SELECT
     u._ID       AS IntId,
     u._GUID     AS GuidId,
