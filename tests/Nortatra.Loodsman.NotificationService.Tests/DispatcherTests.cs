@@ -29,9 +29,7 @@ namespace Nortatra.Loodsman.NotificationService.Tests
         public static readonly string ServiceSettingsFile = Path.Combine(SettingsFolder, "Nortatra.Loodsman.NotificationService.Settings.xml");
         static readonly string AddonSettingsFile = Path.Combine(SettingsFolder, "Nortatra.Loodsman.NotificationService.Telegram.Addon.Settings.xml");
 
-        /// <summary>
-        /// The add-on's type as MEF loads it from Plugins/Telegram.
-        /// </summary>
+        // The add-on's type as MEF loads it from Plugins/Telegram.
         public static Type AddonType() => new PluginContainer().Plugins.Single().Value.GetType();
 
         [Fact]
@@ -49,8 +47,8 @@ namespace Nortatra.Loodsman.NotificationService.Tests
                 var bob = new LoodsmanUserInfo { IntId = 2, GuidId = Guid.NewGuid(), Name = "bob" };
                 new MessageQueueDispatcher(new SettingsProvider(), new LoodsmanUserDirectory(new[] { ann, bob }), new PluginContainer());
 
-                Send(queue, Body("", "TestDb", ann.GuidId));
-                Send(queue, Body("<subject>Чужая база</subject>", "OtherDb", ann.GuidId));
+                Send(queue, Body("", "TestDb", ann.GuidId)); // no subject: dropped, the queue is still read
+                Send(queue, Body("<subject>Чужая база</subject>", "OtherDb", ann.GuidId)); // dropped
                 Send(queue, Body("<subject>Задание 1</subject>", "testdb", ann.GuidId, Guid.NewGuid(), bob.GuidId));
 
                 var received = new[] { bot.Next(), bot.Next() }.OrderBy(x => x.User.IntId).ToList();
