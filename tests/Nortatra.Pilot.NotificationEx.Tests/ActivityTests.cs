@@ -84,7 +84,8 @@ namespace Nortatra.Pilot.NotificationEx.Tests
 
             Assert.Equal("Pump changed by Ivan Ivanov", formatter.Format(ctx, "{new.attr.name} changed by {initiatingPerson.displayName}"));
             Assert.Equal("was Draft, 0042, {new.attr.name}, []", formatter.Format(ctx, "was {old.attr.name}, {new.attr.count:D4}, {{new.attr.name}}, [{new.unknown}]"));
-            Assert.Throws<ArgumentException>(() => formatter.Format(ctx, "{new.attr.name} {new.attr.name}"));
+            Assert.Equal("Pump: 42 (Pump)", formatter.Format(ctx, "{new.attr.name}: {new.attr.count} ({new.attr.name})"));
+            Assert.Equal("42 (3 sheets)", formatter.Format(ctx, "{new.attr.count} ({new.attr.countOfSheets} sheets)"));
         }
 
         [Fact]

@@ -19,6 +19,7 @@ namespace Nortatra.Pilot.NotificationEx.Tests
                     new DAttribute { Name = "executor", Type = MAttrType.OrgUnit },
                     new DAttribute { Name = "state", Type = MAttrType.UserState },
                     new DAttribute { Name = "count", Type = MAttrType.Integer, Configuration = "<c><Format>{0:D4}</Format></c>" },
+                    new DAttribute { Name = "countOfSheets", Type = MAttrType.Integer },
                     new DAttribute { Name = "price", Type = MAttrType.Decimal, Configuration = "<c><Format>{0:N2}</Format><Culture>de-DE</Culture></c>" }
                 } })
             .Add(new DType { Id = 2, Name = "doc" })
@@ -38,6 +39,7 @@ namespace Nortatra.Pilot.NotificationEx.Tests
                 ["executor"] = new DValue { ArrayIntValue = new[] { executor } },
                 ["state"] = new DValue { GuidValue = Done.Id },
                 ["count"] = new DValue { IntValue = 42 },
+                ["countOfSheets"] = new DValue { IntValue = 3 },
                 ["price"] = new DValue { DecimalValue = 1234.5m }
             },
             Relations = Array.ConvertAll(related, r => new DRelation { Id = r.Id, Type = ObjectRelationType.Child, TargetId = r.Id })

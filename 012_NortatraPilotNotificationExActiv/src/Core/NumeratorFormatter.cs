@@ -30,20 +30,16 @@ namespace Nortatra.Pilot.NotificationEx.Activity.Core
             var map = new Dictionary<string, string>();
             foreach (Match m in FormatRegex.Matches(formatString))
             {
+                if (map.ContainsKey(m.Value)) continue;
                 var name = m.Value.Trim('{');
                 var value = _keywordProvider.GetValue(obj, name);
-                // A keyword repeated in the template makes Add throw ArgumentException. Example:
-                // "{a}-{b}" maps "{a}" to "{0}" and "{b}" to "{1}".
+                // A repeated keyword keeps its first index. Example: "{a}-{b}-{a}" maps "{a}" to
+                // "{0}" and "{b}" to "{1}".
                 map.Add(m.Value, m.Value.Replace(name, args.Count.ToString()));
                 args.Add(value);
             }
-            var newFormatString = formatString;
-            foreach (var pair in map)
-            {
-                // Plain string replacement, so a placeholder that is a prefix of another, like
-                // "{a" in "{ab}", can also rewrite the longer one.
-                newFormatString = newFormatString.Replace(pair.Key, pair.Value);
-            }
+            // Each match is replaced on its own, so "{a" leaves the longer "{ab}" to its own keyword.
+            var newFormatString = FormatRegex.Replace(formatString, m => map[m.Value]);
             
             // Format specifiers after the name, as in "{n:D4}", survive because only the name part
             // was replaced.
