@@ -21,6 +21,7 @@ namespace Nortatra.Pilot.NotificationEx.Telegram.Addon
 	{
 		private HttpClientHandler _handler;
 		private HttpClient _client;
+		private string _proxySettings;
 		private Logger _logger;
 
 		private IAddonSettingsProvider _addonSettingsProvider;
@@ -38,7 +39,7 @@ namespace Nortatra.Pilot.NotificationEx.Telegram.Addon
 				UseProxy = false
 			};
 			// Passing false leaves the handler undisposed when the client is disposed; both live
-			// for the add-on's lifetime.
+			// until the proxy changes.
 			_client = new HttpClient(_handler, false);
 
 			_logger.Info(" Start successfuly");
@@ -46,9 +47,12 @@ namespace Nortatra.Pilot.NotificationEx.Telegram.Addon
 
 		public void SetProxy(IWebProxy proxy)
 		{
-			// A repeat call with the same proxy instance changes nothing. Null turns proxying off
-			// but leaves the old Proxy in place.
+			// A repeat call with the same proxy instance changes nothing. Null turns proxying off.
 			if (_handler.Proxy == proxy) return;
+			// A handler that has sent a request takes no new proxy, so the new one gets its own
+			// handler, with the same cookies.
+			_handler = new HttpClientHandler { UseCookies = true, CookieContainer = _handler.CookieContainer };
+			_client = new HttpClient(_handler, false);
 			_handler.UseProxy = proxy != null;
 			// This sets a process-wide flag: Expect: 100-continue is off whenever a proxy is in
 			// use and on when none is.
@@ -61,6 +65,9 @@ namespace Nortatra.Pilot.NotificationEx.Telegram.Addon
 		{
 			// An empty ProxyAddress keeps whatever proxy state was set earlier.
 			if (String.IsNullOrEmpty(addonSettings.ProxyAddress)) return;
+			// The same settings keep their proxy, and the handler that has already used it.
+			var proxySettings = string.Join(":", addonSettings.ProxyAddress, addonSettings.ProxyPort, addonSettings.ProxyAuthRequired, addonSettings.ProxyUser, addonSettings.ProxySecurePassword);
+			if (proxySettings == _proxySettings) return;
 
 			var proxy = new WebProxy(addonSettings.ProxyAddress, addonSettings.ProxyPort);
 
@@ -72,6 +79,7 @@ namespace Nortatra.Pilot.NotificationEx.Telegram.Addon
 			}
 
 			SetProxy(proxy);
+			_proxySettings = proxySettings;
 		}
 
 		public string Name => "TelegramNotificationAddon";

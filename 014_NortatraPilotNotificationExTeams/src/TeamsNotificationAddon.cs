@@ -16,6 +16,7 @@ namespace Nortatra.Pilot.NotificationEx.Teams.Addon
     {
 	    private HttpClientHandler _handler;
 	    private HttpClient _client;
+	    private string _proxySettings;
         private IAddonSettingsProvider _addonSettingsProvider;
         private Logger _logger=LogManager.GetCurrentClassLogger();
         [ImportingConstructor]
@@ -37,11 +38,14 @@ namespace Nortatra.Pilot.NotificationEx.Teams.Addon
 		{
 			// Passing the same instance again, or null while no proxy is set, changes nothing.
 			if (_handler.Proxy == proxy) return;
+			// A handler that has sent a request takes no new proxy, so the new one gets its own
+			// handler, with the same cookies.
+			_handler = new HttpClientHandler { UseCookies = true, CookieContainer = _handler.CookieContainer };
+			_client = new HttpClient(_handler, false);
 			_handler.UseProxy = proxy != null;
 			// This flag is process-wide. It is turned off whenever a proxy is in use.
 			ServicePointManager.Expect100Continue = !_handler.UseProxy;
-			// On null the old Proxy object stays assigned but is ignored because UseProxy is
-			// false.
+			// On null no proxy is set.
 			if (!_handler.UseProxy) return;
 			_handler.Proxy = proxy;
 		}
@@ -50,12 +54,16 @@ namespace Nortatra.Pilot.NotificationEx.Teams.Addon
 		{
 			// With no address, the current proxy state is left as it is.
 			if (string.IsNullOrEmpty(addonSettings.ProxyAddress)) return;
+			// The same settings keep their proxy, and the handler that has already used it.
+			string proxySettings = string.Join(":", addonSettings.ProxyAddress, addonSettings.ProxyPort, addonSettings.ProxyAuthRequired, addonSettings.ProxyUser, addonSettings.ProxySecurePassword);
+			if (proxySettings == _proxySettings) return;
 			WebProxy proxy = new WebProxy(addonSettings.ProxyAddress, addonSettings.ProxyPort);
 			if (addonSettings.ProxyAuthRequired)
 			{
 				proxy.Credentials = new NetworkCredential(addonSettings.ProxyUser, addonSettings.ProxySecurePassword.DecryptAes());
 			}
 			SetProxy(proxy);
+			_proxySettings = proxySettings;
 		}
 
 		public	string Name

@@ -27,7 +27,7 @@ namespace Nortatra.Pilot.NotificationEx.Tests
 
         private static string PluginFile(string addon, string file) => Path.Combine(Dir, "Plugins", addon, "Nortatra.Pilot.NotificationEx." + addon + ".Addon." + file);
 
-        // From a new activity each time: an add-on's HTTP handler keeps the first proxy it used.
+        // From a new activity each time, as every test writes its own settings.
         private static INotificationExAddon Addon(string name) =>
             ((IEnumerable<Lazy<INotificationExAddon>>)typeof(SendNotificationsEx).GetField("_plugins", BindingFlags.NonPublic | BindingFlags.Instance)
                 .GetValue(new SendNotificationsEx())).Select(p => p.Value).Single(a => a.Name == name);
@@ -137,24 +137,31 @@ namespace Nortatra.Pilot.NotificationEx.Tests
             var output = Configure("Teams", "http://127.0.0.1:9", "y", "y", "127.0.0.1", "eighty", Port(proxy).ToString(), "n");
 
             Assert.Equal(3, output.Split("Proxy port").Length);
-            Addon("TeamsNotificationAddon").Notify(Message());
+            var addon = Addon("TeamsNotificationAddon");
+            addon.Notify(Message());
             var request = await Receive(proxy);
+            addon.Notify(Message());
 
             Assert.StartsWith("POST http://127.0.0.1:9/api/notify ", request);
             Assert.Contains("<Email>@petr</Email>", request);
+            Assert.StartsWith("POST http://127.0.0.1:9/api/notify ", await Receive(proxy));
             Stop(proxy, TeamsSettings);
         }
 
         [Fact]
-        public async Task Addon_DecryptsStoredProxyPassword()
+        public async Task Addon_SendsEveryNotificationThroughProxyWithStoredPassword()
         {
             var proxy = Listen();
             File.WriteAllText(TelegramSettings, "<AddonSettings><BotUrl>http://127.0.0.1:9</BotUrl><ProxyAddress>127.0.0.1</ProxyAddress><ProxyPort>" + Port(proxy)
                 + "</ProxyPort><ProxyAuthRequired>true</ProxyAuthRequired><ProxyUser>u</ProxyUser><ProxySecurePassword>" + "s3cret".EncryptAes() + "</ProxySecurePassword></AddonSettings>");
 
-            Addon("TelegramNotificationAddon").Notify(Message());
+            var addon = Addon("TelegramNotificationAddon");
+            var credentials = "Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("u:s3cret"));
 
-            Assert.Contains("Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("u:s3cret")), await Receive(proxy, askCredentials: true));
+            addon.Notify(Message());
+            Assert.Contains(credentials, await Receive(proxy, askCredentials: true));
+            addon.Notify(Message());
+            Assert.Contains(credentials, await Receive(proxy, askCredentials: true));
             Stop(proxy, TelegramSettings);
         }
 
