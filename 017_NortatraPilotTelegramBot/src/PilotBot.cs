@@ -111,10 +111,11 @@ namespace Nortatra.Pilot.Telegram.Bot
             await client.SendMessage(message.Chat.Id, "You are subscribed to notifications.", replyMarkup: new ReplyKeyboardRemove(), cancellationToken: cancellationToken);
         }
 
-        private Task OnError(ITelegramBotClient client, Exception exception, HandleErrorSource source, CancellationToken cancellationToken)
+        private async Task OnError(ITelegramBotClient client, Exception exception, HandleErrorSource source, CancellationToken cancellationToken)
         {
             _logger.LogError(exception, "Error on receiving updates");
-            return Task.CompletedTask;
+            // The receiver polls again at once: wait a little while the server cannot be reached
+            await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken).ContinueWith(t => { });
         }
 
         private static string Digits(string phone) => new string((phone ?? string.Empty).Where(char.IsDigit).ToArray());
