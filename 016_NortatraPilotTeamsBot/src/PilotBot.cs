@@ -36,7 +36,7 @@ namespace Nortatra.Pilot.Teams.Bot
             {
                 if (member.Id != turnContext.Activity.Recipient.Id)
                 {
-                    await AddConversation(turnContext, cancellationToken);
+                    await AddConversation(turnContext, member.Id, cancellationToken);
                 }
             }
         }
@@ -45,18 +45,18 @@ namespace Nortatra.Pilot.Teams.Bot
         {
             _logger.LogInformation($"OnMessageActivityAsync ...");
 
-            await AddConversation(turnContext, cancellationToken);
+            await AddConversation(turnContext, turnContext.Activity.From.Id, cancellationToken);
 
             await base.OnMessageActivityAsync(turnContext, cancellationToken);
         }
 
-        private async Task AddConversation(ITurnContext turnContext, CancellationToken cancellationToken)
+        private async Task AddConversation(ITurnContext turnContext, string userId, CancellationToken cancellationToken)
         {
             try
             {
                 _logger.LogInformation($"Get user info ...");
 
-                var userInfo = await TeamsInfo.GetMemberAsync(turnContext, turnContext.Activity.From.Id, cancellationToken);
+                var userInfo = await TeamsInfo.GetMemberAsync(turnContext, userId, cancellationToken);
 
                 _logger.LogInformation($"Get user info ...");
 
@@ -88,8 +88,8 @@ namespace Nortatra.Pilot.Teams.Bot
                         conversation.ConversationId = turnContext.Activity.Conversation.Id;
                         conversation.BotId = turnContext.Activity.Recipient.Id;
                         conversation.BotName = turnContext.Activity.Recipient.Name;
-                        conversation.UserId = turnContext.Activity.From.Id; 
-                        conversation.UserName = turnContext.Activity.From.Name;
+                        conversation.UserId = userInfo.Id; 
+                        conversation.UserName = userInfo.Name;
                         conversation.ServiceUrl = turnContext.Activity.ServiceUrl;
                         _botRepository.Update(conversation);
                     }

@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 
 namespace Microsoft.Bot.Connector
 {
-    public class ConnectorClient
+    public class ConnectorClient : IDisposable
     {
         public ConnectorClient(Uri baseUri, AppCredentials credentials)
         {
@@ -20,6 +20,11 @@ namespace Microsoft.Bot.Connector
         }
 
         public Conversations Conversations { get; }
+
+        // The HTTP client here is shared by every connector, so there is nothing of its own to release.
+        public void Dispose()
+        {
+        }
     }
 
     public class Conversations

@@ -141,6 +141,28 @@ namespace Nortatra.Pilot.Teams.Bot.Tests
         }
 
         [Fact]
+        public async Task MembersAddedAtOnceAreEachSubscribedAndNotTheOneWhoAddedThem()
+        {
+            _f.Emails["29:admin"] = "admin@example.com";
+            _f.Emails["29:dina"] = "dina@example.com";
+            _f.Emails["29:egor"] = "egor@example.com";
+
+            await _f.PostActivityAsync(new
+            {
+                type = "conversationUpdate", id = "u2", serviceUrl = _f.ConnectorUrl, channelId = "msteams",
+                from = new { id = "29:admin" }, recipient = new { id = "28:bot", name = "PilotBot" }, conversation = new { id = "a:group" },
+                membersAdded = new[] { new { id = "28:bot" }, new { id = "29:dina" }, new { id = "29:egor" } },
+            });
+
+            var replies = new[] { (string)(await _f.NextPostedAsync()).Activity["text"], (string)(await _f.NextPostedAsync()).Activity["text"] };
+            Assert.Contains(replies, text => text.Contains("dina@example.com"));
+            Assert.Contains(replies, text => text.Contains("egor@example.com"));
+            Assert.Equal("29:dina", _f.Stored("dina@example.com").UserId);
+            Assert.Equal("29:egor", _f.Stored("egor@example.com").UserId);
+            Assert.Null(_f.Stored("admin@example.com"));
+        }
+
+        [Fact]
         public async Task AddonNotifySendsTextTypeAndTitleToTheStoredConversation()
         {
             _f.Emails["29:boris"] = "boris@example.com";

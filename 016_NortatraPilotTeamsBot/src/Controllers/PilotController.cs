@@ -91,7 +91,7 @@ namespace Nortatra.Pilot.Teams.Bot.Controllers
 
             string jwtToken = await credentials.GetTokenAsync();
 
-            ConnectorClient connector = new ConnectorClient(new Uri(conversation.ServiceUrl), credentials);
+            using ConnectorClient connector = new ConnectorClient(new Uri(conversation.ServiceUrl), credentials);
 
             string message = $"{notificationMessage.Text}   \n{notificationMessage.PilotObject.TypeTitle}. {notificationMessage.PilotObject.ObjectTitle}";
 
