@@ -61,6 +61,34 @@ namespace Nortatra.Loodsman.NotificationService.Tests
         }
 
         [Fact]
+        public void Dispatchers_OnOneQueue_KeepReadingWhenTheOtherTakesAPeekedMessageFirst()
+        {
+            using (var bot = new BotEndpoint())
+            using (new FileBackup(ServiceSettingsFile))
+            using (new FileBackup(AddonSettingsFile))
+            {
+                var queueName = "loodsman-tests-" + Guid.NewGuid().ToString("N");
+                new SettingsProvider().SaveSettings(new ServiceSettings { QueueName = queueName, DbName = "TestDb" });
+                File.WriteAllText(AddonSettingsFile, "<AddonSettings><BotUrl>" + bot.Url + "</BotUrl></AddonSettings>");
+                var queue = new MessageQueue(@".\Private$\" + queueName);
+                var ann = new LoodsmanUserInfo { IntId = 1, GuidId = Guid.NewGuid(), Name = "ann" };
+                // Both peek every message; the one that asks for it second finds it gone. Each
+                // add-on is made before the first message, as one service makes it.
+                foreach (var plugins in new[] { new PluginContainer(), new PluginContainer() })
+                {
+                    Assert.NotNull(plugins.Plugins.Single().Value);
+                    new MessageQueueDispatcher(new SettingsProvider(), new LoodsmanUserDirectory(new[] { ann }), plugins);
+                }
+
+                for (var i = 1; i <= 3; i++)
+                    Send(queue, Body("<subject>Задание " + i + "</subject>", "TestDb", ann.GuidId));
+
+                var subjects = new[] { bot.Next(), bot.Next(), bot.Next() }.Select(x => x.Text.Split('\r', '\n')[0]).OrderBy(x => x);
+                Assert.Equal(new[] { "Задание 1", "Задание 2", "Задание 3" }, subjects);
+            }
+        }
+
+        [Fact]
         public void TelegramAddon_WithoutSettingsFile_LogsSettingsIsNull()
         {
             using (new FileBackup(AddonSettingsFile))
@@ -83,12 +111,12 @@ namespace Nortatra.Loodsman.NotificationService.Tests
                 + "<block caption=\"Бизнес-процесс\"><string caption=\"Тема\">bp</string></block>"
                 + "<block caption=\"Задание\"><string caption=\"Тема\">t1</string><string>no caption</string><string caption=\"Тема\">t2</string>"
                 + "<command action=\"ask:Loodsman.URL?Action=OpenTask,params=" + Base64("TaskDb") + "|1\" />"
-                + "<command action=\"ask:Loodsman.URL?Action=LoodsmanMailTo,params=" + Base64("MailDb") + "|2\" /></block></content></message>";
+                + "<command action=\"ask:Loodsman.URL?Action=LoodsmanMailTo,params=" + Base64("Проект") + "|2\" /></block></content></message>";
 
             var info = QueueMessageBodyParser.Parse(body);
 
             Assert.Equal("S1", info.Subject);
-            Assert.Equal("MailDb", info.DataBase);
+            Assert.Equal("Проект", info.DataBase);
             Assert.Equal(new[] { "a", "b" }, info.Recipients);
             Assert.Equal(new Dictionary<string, string> { ["Тема"] = "t1" }, info.TaskAttributes);
         }

@@ -67,17 +67,17 @@ namespace Nortatra.Loodsman.NotificationService.Core.Dispatchers
 
         void _queue_PeekCompleted(object sender, PeekCompletedEventArgs e)
         {
-            // Peeking leaves the message in the queue; it is removed by id just below.
-            var message = _queue.EndPeek(e.AsyncResult);
-            
-            _logger.Info("Receive message " + message.Id);
-
-            // The message is received before parsing, so a body that fails to parse is dropped
-            // rather than peeked again on every pass.
-            var lookMsg = _queue.ReceiveById(message.Id);
-
             try
             {
+                // Peeking leaves the message in the queue; it is removed by id just below.
+                var message = _queue.EndPeek(e.AsyncResult);
+
+                _logger.Info("Receive message " + message.Id);
+
+                // The message is received before parsing, so a body that fails to parse is dropped
+                // rather than peeked again on every pass.
+                var lookMsg = _queue.ReceiveById(message.Id);
+
                 using (var s = lookMsg.BodyStream)
                 {
                     // The body is read as raw UTF-16 bytes rather than through the XML formatter,

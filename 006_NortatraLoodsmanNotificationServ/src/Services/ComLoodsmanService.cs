@@ -49,7 +49,16 @@ namespace Nortatra.Loodsman.NotificationService.Core.Services
             // it is being cleared and refilled.
             lock (_lockObj)
             {
-                InitUsers(_useServiceUser, _userName, _securePassword);
+                // A failed refresh is logged and the timer tries again an hour later; an exception
+                // left on the timer's thread would end the service.
+                try
+                {
+                    InitUsers(_useServiceUser, _userName, _securePassword);
+                }
+                catch (Exception ex)
+                {
+                    new Common.NotificationServiceLogger().Error(ex);
+                }
             }
           
         }
@@ -61,7 +70,9 @@ namespace Nortatra.Loodsman.NotificationService.Core.Services
             _users.Clear();
 
             // Creates the COM server on the machine named by _serverName; the true argument makes
-            // an unknown class throw rather than return null.
+            // an unknown class throw rather than return null. The previous refresh's server object
+            // is released first.
+            if (_instance != null) Marshal.ReleaseComObject(_instance);
             var _instanceType = Type.GetTypeFromCLSID(new Guid("{392BA982-A82F-44AB-BA8A-69BE25199F73}"), _serverName, true);
             _instance = (IMainSystem)Activator.CreateInstance(_instanceType);
 
@@ -98,6 +109,7 @@ namespace Nortatra.Loodsman.NotificationService.Core.Services
 
                 dataset.Next();
             }
+            Marshal.ReleaseComObject(dataset);
         }
 
         public LoodsmanUserInfo GetUserInfo(string guidId)

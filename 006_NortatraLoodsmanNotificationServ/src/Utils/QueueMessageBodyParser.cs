@@ -100,7 +100,7 @@ namespace Nortatra.Loodsman.NotificationService.Core.Utils
         {
             // Group 2 is the params value, which must be followed by a pipe; the lookahead keeps
             // the pipe out of the captured text.
-            var regex = new Regex(@"ask:Loodsman\.URL\?Action=(LoodsmanMailTo|OpenTask),params=([A-z0-9\=\+\\]+)(?=\|)");
+            var regex = new Regex(@"ask:Loodsman\.URL\?Action=(LoodsmanMailTo|OpenTask),params=([A-z0-9\=\+/]+)(?=\|)");
             var attributevalue = node.Attributes["action"].Value;
             var match = regex.Match(attributevalue);
             if (match.Success)
