@@ -99,58 +99,73 @@ namespace Nortatra.Pilot.NotificationEx.Activity
 
                 foreach (var currentObj in objectsToHandle)
                 {
-                    // The previous version comes from the change whose New id matches this object;
-                    // with no such change, Old is passed as null.
-                    var activityData = new ResolverContext(DChange.NChange(automationEventContext.Changes.FirstOrDefault(x => x.New?.Id == currentObj.Id)?.Old, currentObj), automationEventContext.InitiatingPerson);
-                    // Both id queries are deferred, so the paths are resolved again on every
-                    // enumeration, including once per person in the filters below.
-                    var subscriberIds = targetPath.SelectMany(x => PathResolver.Resolve<int>(x, activityData, backend));
-                    var ignoreListIds = ignoreList.SelectMany(x => PathResolver.Resolve<int>(x, activityData, backend));
-                    var msgFinal = ProcessMessage(activityData, messageFormat, backend);
-
-                    var allUsers = backend.GetPeople();
-
-                    // Ids that match no known person are dropped without notice.
-                    var subscribers = allUsers.Where(x => subscriberIds.Any(s => s == x.Key)).Select(x => x.Value);
-                    var ignorers = allUsers.Where(x => ignoreListIds.Any(s => s == x.Key)).Select(x => x.Value);
-
-                    // Except gives distinct people, so someone reached by two paths gets one
-                    // message. Example: subscribers 5, 7, 9 and ignore list 7 give 5 and 9.
-                    var to = subscribers.Except(ignorers);
-
-                    var type = backend.GetType(currentObj.TypeId);
-
-
-                    // Each add-on gets one message per recipient, and `to` is enumerated again for
-                    // each add-on. An exception from any Notify jumps to the catch, so remaining
-                    // recipients, add-ons and objects are skipped.
-                    foreach (var plugin in _plugins)
+                    try
                     {
-                        foreach (var subscriber in to)
+                        // The previous version comes from the change whose New id matches this object;
+                        // with no such change, Old is passed as null.
+                        var activityData = new ResolverContext(DChange.NChange(automationEventContext.Changes.FirstOrDefault(x => x.New?.Id == currentObj.Id)?.Old, currentObj), automationEventContext.InitiatingPerson);
+                        // Both id queries are deferred, so the paths are resolved again on every
+                        // enumeration, including once per person in the filters below.
+                        var subscriberIds = targetPath.SelectMany(x => PathResolver.Resolve<int>(x, activityData, backend));
+                        var ignoreListIds = ignoreList.SelectMany(x => PathResolver.Resolve<int>(x, activityData, backend));
+                        var msgFinal = ProcessMessage(activityData, messageFormat, backend);
+
+                        var allUsers = backend.GetPeople();
+
+                        // Ids that match no known person are dropped without notice.
+                        var subscribers = allUsers.Where(x => subscriberIds.Any(s => s == x.Key)).Select(x => x.Value);
+                        var ignorers = allUsers.Where(x => ignoreListIds.Any(s => s == x.Key)).Select(x => x.Value);
+
+                        // Except gives distinct people, so someone reached by two paths gets one
+                        // message. Example: subscribers 5, 7, 9 and ignore list 7 give 5 and 9.
+                        var to = subscribers.Except(ignorers);
+
+                        var type = backend.GetType(currentObj.TypeId);
+
+
+                        // Each add-on gets one message per recipient, and `to` is enumerated again for
+                        // each add-on. An exception from one Notify is logged, and the other recipients
+                        // and add-ons are still notified.
+                        foreach (var plugin in _plugins)
                         {
-                            var pilotObjectInfo = new PilotObjectInfo
+                            foreach (var subscriber in to)
                             {
-                                ObjectTitle = currentObj.GetTitle(type),
-                                TypeTitle = type.Title
-                            };
+                                var pilotObjectInfo = new PilotObjectInfo
+                                {
+                                    ObjectTitle = currentObj.GetTitle(type),
+                                    TypeTitle = type.Title
+                                };
 
-                            var userInfo = new UserInfo
-                            {
-                                Name = subscriber.DisplayName,
-                                Email = subscriber.Email,
-                                Phone = subscriber.Phone,
-                                Comment = subscriber.Comment
-                            };
+                                var userInfo = new UserInfo
+                                {
+                                    Name = subscriber.DisplayName,
+                                    Email = subscriber.Email,
+                                    Phone = subscriber.Phone,
+                                    Comment = subscriber.Comment
+                                };
 
-                            // The text is built once per object, so every recipient of that object
-                            // gets the same text.
-                            plugin.Value.Notify(new NotificationMessage
-                            {
-                                PilotObject = pilotObjectInfo,
-                                User = userInfo,
-                                Text = msgFinal
-                            });
+                                // The text is built once per object, so every recipient of that object
+                                // gets the same text.
+                                try
+                                {
+                                    plugin.Value.Notify(new NotificationMessage
+                                    {
+                                        PilotObject = pilotObjectInfo,
+                                        User = userInfo,
+                                        Text = msgFinal
+                                    });
+                                }
+                                catch (Exception error)
+                                {
+                                    _logger.Error(error);
+                                }
+                            }
                         }
+                    }
+                    catch (Exception error)
+                    {
+                        // A failure for one object is logged, and the next object is still handled.
+                        _logger.Error(error);
                     }
                 }
             }

@@ -77,6 +77,13 @@ namespace Nortatra.Pilot.NotificationEx.Tests
         }
 
         [Fact]
+        public void PathResolver_SkipsAnOrgUnitTheBackendNoLongerFinds()
+        {
+            var ctx = new ResolverContext(DChange.NChange(null, Data.Task("t", 99)), Data.Ivan);
+            Assert.Empty(PathResolver.Resolve<int>("new.attr.executor.person.id", ctx, Data.Backend()));
+        }
+
+        [Fact]
         public void Message_FromNotificationKeywords()
         {
             var ctx = new ResolverContext(DChange.NChange(Data.Task("Draft"), Data.Task("Pump")), Data.Ivan);

@@ -64,7 +64,7 @@ namespace Nortatra.Pilot.NotificationEx.Activity.Core
                             // FormatException handler below does not catch.
                             var cultureInfo = !string.IsNullOrEmpty(cultureCode)
                                 ? new CultureInfo(cultureCode)
-                                : CultureInfo.CurrentUICulture;
+                                : CultureInfo.CurrentCulture;
                             valuePair.Value.StrValue = string.Format(cultureInfo, format, valuePair.Value.DecimalValue);
                         }
                     }

@@ -43,7 +43,7 @@ namespace Nortatra.Pilot.NotificationEx.Activity.Core
             
             // Format specifiers after the name, as in "{n:D4}", survive because only the name part
             // was replaced.
-            return string.Format(CultureInfo.CurrentUICulture, newFormatString, args.ToArray());
+            return string.Format(CultureInfo.CurrentCulture, newFormatString, args.ToArray());
         }
     }
 }

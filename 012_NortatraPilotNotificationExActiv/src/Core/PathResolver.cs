@@ -211,7 +211,7 @@ namespace Nortatra.Pilot.NotificationEx.Activity.Core
                             {
                                 // The state id is looked up in the metadata's user states; an
                                 // unknown id yields nothing.
-                                if (value.GuidValue == null)
+                                if (value?.GuidValue == null)
                                     break;
                                 var userState =
                                     _backend.GetMetadata().UserStates
@@ -222,15 +222,15 @@ namespace Nortatra.Pilot.NotificationEx.Activity.Core
                             }
                                 break;
                             case MAttrType.OrgUnit:
-                                // Each org unit id is looked up without a null check.
-                                if (value.ArrayIntValue != null)
-                                    foreach (var v in value.ArrayIntValue)
-                                        yield return new OrgUnitPartResolver(_backend.GetOrganisationUnit(v), _backend);
+                                // Org unit ids the backend cannot find are skipped.
+                                if (value?.ArrayIntValue != null)
+                                    foreach (var orgUnit in value.ArrayIntValue.Select(_backend.GetOrganisationUnit).Where(x => x != null))
+                                        yield return new OrgUnitPartResolver(orgUnit, _backend);
                                 break;
 
                             default:
                                 // Any other attribute type is passed on as its ToString text.
-                                yield return new SimplePartResolver<string>(value.ToString());
+                                yield return new SimplePartResolver<string>(value?.ToString());
                                 break;
                         }
                     }
@@ -353,10 +353,9 @@ namespace Nortatra.Pilot.NotificationEx.Activity.Core
             }
 
             /// <summary>
-            /// A leaf: returning null makes SelectMany throw if a path continues past a plain
-            /// value, e.g. "new.id.x".
+            /// A leaf: a path that continues past a plain value, e.g. "new.id.x", yields nothing.
             /// </summary>
-            public IEnumerable<IPartResolver> Resolve(string part) { return null;  }
+            public IEnumerable<IPartResolver> Resolve(string part) { return Enumerable.Empty<IPartResolver>();  }
 
             public object Current => _value;
         }
