@@ -70,7 +70,8 @@ namespace Nortatra.Loodsman.NotificationService.WinService
         }
 
         /// <summary>
-        /// Any failure here is logged and not rethrown, so start still returns normally.
+        /// Any failure here is logged and rethrown, so the start fails rather than leaving a
+        /// service that runs with no dispatcher.
         /// </summary>
         protected override void OnStart(string[] args)
         {
@@ -96,6 +97,7 @@ namespace Nortatra.Loodsman.NotificationService.WinService
             catch (Exception ex)
             {
                 EventLog.WriteEntry($"{ex.Message} {ex.StackTrace}", EventLogEntryType.Error);
+                throw;
             }
         }
 

@@ -21,13 +21,13 @@ namespace Nortatra.Loodsman.NotificationService.Tests
     public class ServiceTests
     {
         [Fact]
-        public void Service_WithoutHaspKey_LogsRefusedLicenceOnStartAndStopEntry()
+        public void Service_WithoutHaspKey_FailsItsStartWithTheRefusedLicenceLogged()
         {
             var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + dir);
             var service = new Service();
 
-            service.OnDebugMode_Start();
+            Assert.Throws<UnauthorizedAccessException>(() => service.OnDebugMode_Start());
             service.OnDebugMode_Stop();
 
             var entries = new EventLog("Application").Entries.Cast<EventLogEntry>().ToList();
