@@ -46,14 +46,15 @@ namespace Nortatra.Loodsman.NotificationService.Telegram.Addon
                     using (var client = new HttpClient(handler, false))
                     {
                         var response = await client.GetAsync(settings.BotUrl + "/api/notify/key");
+                        response.EnsureSuccessStatusCode();
                         var rsa = await response.Content.ReadAsStringAsync();
                         var skey = Guid.NewGuid().ToString();
                         var keyData = RSAUtils.Encrypt(skey, rsa);
                         using (ByteArrayContent content = new ByteArrayContent(System.Text.Encoding.Unicode.GetBytes(keyData)))
-                            await client.PostAsync(settings.BotUrl + "/api/notify/key", content);
+                            (await client.PostAsync(settings.BotUrl + "/api/notify/key", content)).EnsureSuccessStatusCode();
                         string code = AesEx.EncryptAes(mess, skey);
                         using (ByteArrayContent content = new ByteArrayContent(System.Text.Encoding.Unicode.GetBytes(code)))
-                            await client.PostAsync(settings.BotUrl + "/api/notify", content);
+                            (await client.PostAsync(settings.BotUrl + "/api/notify", content)).EnsureSuccessStatusCode();
                     }
                 }
 
