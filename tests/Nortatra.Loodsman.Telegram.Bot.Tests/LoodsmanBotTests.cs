@@ -104,7 +104,7 @@ namespace Nortatra.Loodsman.Telegram.Bot.Tests
         {
             await Subscribe(204, "79004440055");
             var before = (await _fixture.Sent()).Count;
-            await Notify("79004440055", "No key", exchangeKey: false);
+            await Assert.ThrowsAsync<HttpRequestException>(() => Notify("79004440055", "No key", exchangeKey: false));
             Assert.Contains(_fixture.Log, l => l.Contains("Error on send message Key pair is null"));
             Assert.Equal(before, (await _fixture.Sent()).Count);
         }

@@ -108,6 +108,7 @@ namespace Nortatra.Loodsman.Telegram.Bot.Controllers
             catch (Exception exception)
             {
                 _logger.LogError(exception, "Error on send message");
+                Response.StatusCode = StatusCodes.Status500InternalServerError;
             }
         }
 
