@@ -39,10 +39,7 @@ namespace Nortatra.Loodsman.NotificationService.Tests
             using (new FileBackup(ServiceSettingsFile))
             using (new FileBackup(AddonSettingsFile))
             {
-                var queueName = "loodsman-tests-" + Guid.NewGuid().ToString("N");
-                new SettingsProvider().SaveSettings(new ServiceSettings { QueueName = queueName, DbName = "TestDb" });
-                File.WriteAllText(AddonSettingsFile, "<AddonSettings><BotUrl>" + bot.Url + "</BotUrl></AddonSettings>");
-                var queue = new MessageQueue(@".\Private$\" + queueName);
+                var queue = NewQueue(bot);
                 var ann = new LoodsmanUserInfo { IntId = 1, GuidId = Guid.NewGuid(), Name = "ann" };
                 var bob = new LoodsmanUserInfo { IntId = 2, GuidId = Guid.NewGuid(), Name = "bob" };
                 new MessageQueueDispatcher(new SettingsProvider(), new LoodsmanUserDirectory(new[] { ann, bob }), new PluginContainer());
@@ -67,10 +64,7 @@ namespace Nortatra.Loodsman.NotificationService.Tests
             using (new FileBackup(ServiceSettingsFile))
             using (new FileBackup(AddonSettingsFile))
             {
-                var queueName = "loodsman-tests-" + Guid.NewGuid().ToString("N");
-                new SettingsProvider().SaveSettings(new ServiceSettings { QueueName = queueName, DbName = "TestDb" });
-                File.WriteAllText(AddonSettingsFile, "<AddonSettings><BotUrl>" + bot.Url + "</BotUrl></AddonSettings>");
-                var queue = new MessageQueue(@".\Private$\" + queueName);
+                var queue = NewQueue(bot);
                 var ann = new LoodsmanUserInfo { IntId = 1, GuidId = Guid.NewGuid(), Name = "ann" };
                 // Both peek every message; the one that asks for it second finds it gone. Each
                 // add-on is made before the first message, as one service makes it.
@@ -119,6 +113,15 @@ namespace Nortatra.Loodsman.NotificationService.Tests
             Assert.Equal("Проект", info.DataBase);
             Assert.Equal(new[] { "a", "b" }, info.Recipients);
             Assert.Equal(new Dictionary<string, string> { ["Тема"] = "t1" }, info.TaskAttributes);
+        }
+
+        // A new queue named in the service settings, and the add-on's settings pointing at the bot.
+        static MessageQueue NewQueue(BotEndpoint bot)
+        {
+            var queueName = "loodsman-tests-" + Guid.NewGuid().ToString("N");
+            new SettingsProvider().SaveSettings(new ServiceSettings { QueueName = queueName, DbName = "TestDb" });
+            File.WriteAllText(AddonSettingsFile, "<AddonSettings><BotUrl>" + bot.Url + "</BotUrl></AddonSettings>");
+            return new MessageQueue(@".\Private$\" + queueName);
         }
 
         static string Base64(string text) => Convert.ToBase64String(Encoding.Default.GetBytes(text));
