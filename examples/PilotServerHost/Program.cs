@@ -10,7 +10,7 @@ using Welletec.Pilot.DataClasses;
 using Welletec.Pilot.DataModifier;
 using Welletec.Pilot.ServerExtensions.SDK;
 
-var activityDir = Path.GetFullPath(args.Length > 0 ? args[0] : "012_NortatraPilotNotificationExActiv/src/bin/Debug/net10.0");
+var activityDir = Path.GetFullPath(args.Length > 0 ? args[0] : "src/Nortatra.Pilot.NotificationEx.Activity/bin/Debug/net10.0");
 
 var type = new DType
 {

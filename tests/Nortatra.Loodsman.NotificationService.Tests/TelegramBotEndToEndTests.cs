@@ -29,7 +29,7 @@ namespace Nortatra.Loodsman.NotificationService.Tests
             var root = new DirectoryInfo(bin);
             while (!File.Exists(Path.Combine(root.FullName, "BackEnd.slnx")))
                 root = root.Parent;
-            var botBuild = Path.Combine(root.FullName, "009_NortatraLoodsmanTelegramBot", "src", "bin", configuration, "net10.0");
+            var botBuild = Path.Combine(root.FullName, "src", "Nortatra.Loodsman.Telegram.Bot", "bin", configuration, "net10.0");
             var apiBuild = Path.Combine(root.FullName, "stubs", "TelegramBotApi", "bin", configuration, "net10.0");
 
             var botDir = Path.Combine(Path.GetTempPath(), "loodsman-bot-" + Guid.NewGuid().ToString("N"));
