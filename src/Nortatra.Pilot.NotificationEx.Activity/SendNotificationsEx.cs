@@ -2,6 +2,7 @@ using Welletec.Pilot.DataClasses;
 using Welletec.Pilot.DataModifier;
 using Welletec.Pilot.ServerExtensions.SDK;
 using NLog;
+using Nortatra.Pilot.NotificationEx.Activity.Common;
 using Nortatra.Pilot.NotificationEx.Activity.Core;
 using Nortatra.Pilot.NotificationEx.Activity.Extentions;
 using Nortatra.Pilot.NotificationEx.Activity.Providers;
@@ -56,7 +57,7 @@ namespace Nortatra.Pilot.NotificationEx.Activity
 
         private NLog.Config.LoggingConfiguration GetLogConfiguration()
         {
-            var Config = new NLog.Config.LoggingConfiguration();
+            var config = new NLog.Config.LoggingConfiguration();
 
             var logfile = new FileTarget("logfile")
             {
@@ -64,9 +65,9 @@ namespace Nortatra.Pilot.NotificationEx.Activity
             };
 
             // Debug through Fatal go to the file, so Trace messages are dropped.
-            Config.AddRule(LogLevel.Debug, LogLevel.Fatal, logfile);
+            config.AddRule(LogLevel.Debug, LogLevel.Fatal, logfile);
 
-            return Config;
+            return config;
 
         }
 
@@ -89,9 +90,9 @@ namespace Nortatra.Pilot.NotificationEx.Activity
             try
             {
                 var eventSource = automationEventContext.Source;
-                var targetPath = serverActivityContext.GetStringCollection("subscribers");
-                var ignoreList = serverActivityContext.GetStringCollection("ignoreList");
-                var messageFormat = serverActivityContext.GetValue<string>("message");
+                var targetPath = serverActivityContext.GetStringCollection(Consts.SUBSCRIBERS_PARAM);
+                var ignoreList = serverActivityContext.GetStringCollection(Consts.IGNORELIST_PARAM);
+                var messageFormat = serverActivityContext.GetValue<string>(Consts.MESSAGE_PARAM);
 
                 // A missing source object or relation target throws here, and the catch below ends
                 // the run.
@@ -211,9 +212,7 @@ namespace Nortatra.Pilot.NotificationEx.Activity
 
             var numerator = new NumeratorFormatter<ResolverContext>(provider);
 
-            var result = numerator.Format(resolverContext, format);
-
-            return result;
+            return numerator.Format(resolverContext, format);
         }
 
         
@@ -228,20 +227,20 @@ namespace Nortatra.Pilot.NotificationEx.Activity
             {
                 // Only the presence of each key is checked, not its value. The first missing key
                 // is logged and stops the activity.
-                if (!serverActivityContext.Params.TryGetValue("subscribers", out var subscribers))
-                    throw new InvalidOperationException($"{"subscribers"} parameter is not defined in " + Name + " activity");
+                if (!serverActivityContext.Params.TryGetValue(Consts.SUBSCRIBERS_PARAM, out var subscribers))
+                    throw new InvalidOperationException($"{Consts.SUBSCRIBERS_PARAM} parameter is not defined in " + Name + " activity");
 
-                if (!serverActivityContext.Params.TryGetValue("message", out var message))
-                    throw new InvalidOperationException($"{"message"} parameter is not defined in " + Name + " activity");
+                if (!serverActivityContext.Params.TryGetValue(Consts.MESSAGE_PARAM, out var message))
+                    throw new InvalidOperationException($"{Consts.MESSAGE_PARAM} parameter is not defined in " + Name + " activity");
 
-                if (!serverActivityContext.Params.TryGetValue("sourceTypes", out var sourceTypes))
-                    throw new InvalidOperationException($"{"sourceTypes"} parameter is not defined in " + Name + " activity");
+                if (!serverActivityContext.Params.TryGetValue(Consts.SOURCETYPES_PARAM, out var sourceTypes))
+                    throw new InvalidOperationException($"{Consts.SOURCETYPES_PARAM} parameter is not defined in " + Name + " activity");
 
-                if (!serverActivityContext.Params.TryGetValue("target", out var target))
-                    throw new InvalidOperationException($"{"target"} parameter is not defined in " + Name + " activity");
+                if (!serverActivityContext.Params.TryGetValue(Consts.TARGET_PARAM, out var target))
+                    throw new InvalidOperationException($"{Consts.TARGET_PARAM} parameter is not defined in " + Name + " activity");
 
-                if (!serverActivityContext.Params.TryGetValue("ignoreList", out var ignoreList))
-                    throw new InvalidOperationException($"{"ignoreList"} parameter is not defined in " + Name + " activity");
+                if (!serverActivityContext.Params.TryGetValue(Consts.IGNORELIST_PARAM, out var ignoreList))
+                    throw new InvalidOperationException($"{Consts.IGNORELIST_PARAM} parameter is not defined in " + Name + " activity");
 
             }
             catch(Exception error)

@@ -28,19 +28,13 @@ namespace Nortatra.Pilot.NotificationEx.Activity.Core
                 resolvers = resolvers.SelectMany(x => x.Resolve(part));
             }
 
-            using (var enumerator = resolvers.GetEnumerator())
+            foreach (var resolver in resolvers)
             {
-                while (enumerator.MoveNext())
+                // Values of other types are silently dropped, e.g. asking for string on
+                // "new.id" yields nothing because the value is a Guid.
+                if (resolver.Current is T value)
                 {
-                    var current = enumerator.Current;
-
-                    // Values of other types are silently dropped, e.g. asking for string on
-                    // "new.id" yields nothing because the value is a Guid.
-                    object value = current.Current;
-                    if (value is T)
-                    {
-                        yield return (T) value;
-                    }
+                    yield return value;
                 }
             }
         }

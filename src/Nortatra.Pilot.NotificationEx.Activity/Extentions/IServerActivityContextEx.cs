@@ -17,10 +17,10 @@ namespace Nortatra.Pilot.NotificationEx.Activity.Extentions
             if (activity.Params.TryGetValue(name, out var value))
             {
                 var typeT = typeof(T);
-                var nulableType = Nullable.GetUnderlyingType(typeT);
+                var nullableType = Nullable.GetUnderlyingType(typeT);
                 // A nullable enum is unwrapped so its text can still be parsed.
-                if (nulableType != null && nulableType.IsEnum)
-                    typeT = nulableType;
+                if (nullableType != null && nullableType.IsEnum)
+                    typeT = nullableType;
                 if (typeT.IsEnum)
                 {
                     // A null enum value returns default without recording an error.
@@ -31,8 +31,7 @@ namespace Nortatra.Pilot.NotificationEx.Activity.Extentions
                 }
                 else
                 {
-                    T typeVal;
-                    if (value is T && (typeVal = (T)value) != null)
+                    if (value is T typeVal)
                         return typeVal;
                 }
             }

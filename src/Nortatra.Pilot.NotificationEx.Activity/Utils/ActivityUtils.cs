@@ -1,6 +1,7 @@
 using Welletec.Pilot.DataClasses;
 using Welletec.Pilot.DataModifier;
 using Welletec.Pilot.ServerExtensions.SDK;
+using Nortatra.Pilot.NotificationEx.Activity.Common;
 using Nortatra.Pilot.NotificationEx.Activity.Extentions;
 using System;
 using System.Collections.Generic;
@@ -23,22 +24,17 @@ namespace Nortatra.Pilot.NotificationEx.Activity.Utils
         /// <returns></returns>
         public static IEnumerable<INObject> GetObjectsToExecute(IAutomationEventContext context, IModifierBackend backend, IServerActivityContext sourceActivity)
         {
-            IEnumerable<INObject> result;
-
             // Any target other than Element handles only the event source itself.
             if (sourceActivity.Target != TargetType.Element)
             {
-                result = new INObject[] { GetObject(context.Source.Id, backend) };
-                return result;
+                return new INObject[] { GetObject(context.Source.Id, backend) };
             }
 
             // With a change-kind filter, only relations added or removed by this change count;
             // otherwise all current relations of the source do.
-            result = sourceActivity.RelationFilterByChangeKind.HasValue ?
+            return sourceActivity.RelationFilterByChangeKind.HasValue ?
                 GetRelatedObjectsByKind(context, backend, sourceActivity) :
                 GetRelatedObjects(context, backend, sourceActivity);
-
-            return result;
 
         }
 
@@ -136,7 +132,7 @@ namespace Nortatra.Pilot.NotificationEx.Activity.Utils
             List<INObject> result = new List<INObject>();
             // A missing or empty targetTypes list lets every type through; otherwise a type must
             // match by Name.
-            var types = sourceActivity.GetStringCollection("targetTypes");
+            var types = sourceActivity.GetStringCollection(Consts.TARGETTYPES_PARAM);
             foreach (var relation in relations)
             {
                 INObject relObj = GetObject(relation.TargetId, backend);
