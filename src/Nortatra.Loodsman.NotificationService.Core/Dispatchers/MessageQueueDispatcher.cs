@@ -47,10 +47,7 @@ namespace Nortatra.Loodsman.NotificationService.Core.Dispatchers
                 // Only a private queue on the local machine is opened; the name is appended to the
                 // ".\Private$\" path.
                 _queue = new MessageQueue(@".\Private$\" + settings.QueueName);
-                _queue.Formatter = new XmlMessageFormatter(new Type[1]
-                {
-                typeof (string)
-                });
+                _queue.Formatter = new XmlMessageFormatter(new[] { typeof(string) });
 
                 // The handler is attached before the first peek so the first completion is not
                 // missed. Each completion re-arms the peek itself.
@@ -76,9 +73,9 @@ namespace Nortatra.Loodsman.NotificationService.Core.Dispatchers
 
                 // The message is received before parsing, so a body that fails to parse is dropped
                 // rather than peeked again on every pass.
-                var lookMsg = _queue.ReceiveById(message.Id);
+                var receivedMessage = _queue.ReceiveById(message.Id);
 
-                using (var s = lookMsg.BodyStream)
+                using (var s = receivedMessage.BodyStream)
                 {
                     // The body is read as raw UTF-16 bytes rather than through the XML formatter,
                     // so a six-byte body becomes a three-character string.

@@ -13,9 +13,9 @@ namespace Nortatra.Loodsman.NotificationService.Core.Providers
         private static string _filePath =
                     Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                        "Nortatra",
-                        "Loodsman.NotificationService",
-                        "Nortatra.Loodsman.NotificationService.Settings.xml");
+                        Constants.MANUFACTURE_FOLDER,
+                        Constants.APP_FOLDER,
+                        Constants.SETTINGS_FILENAME);
 
         public SettingsProvider() :base(_filePath)
         {

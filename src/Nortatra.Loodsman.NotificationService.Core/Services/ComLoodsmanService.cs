@@ -73,7 +73,7 @@ namespace Nortatra.Loodsman.NotificationService.Core.Services
             // an unknown class throw rather than return null. The previous refresh's server object
             // is released first.
             if (_instance != null) Marshal.ReleaseComObject(_instance);
-            var _instanceType = Type.GetTypeFromCLSID(new Guid("{392BA982-A82F-44AB-BA8A-69BE25199F73}"), _serverName, true);
+            _instanceType = Type.GetTypeFromCLSID(new Guid("{392BA982-A82F-44AB-BA8A-69BE25199F73}"), _serverName, true);
             _instance = (IMainSystem)Activator.CreateInstance(_instanceType);
 
             object intPermissions = null;

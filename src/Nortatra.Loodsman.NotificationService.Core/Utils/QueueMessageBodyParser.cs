@@ -92,11 +92,11 @@ namespace Nortatra.Loodsman.NotificationService.Core.Utils
             // Empty string, not null, when no matching command exists.
             return targetnode == null
                 ? string.Empty
-                : GetDbNameFormCommandParam(targetnode);
+                : GetDbNameFromCommandParam(targetnode);
 
         }
 
-        private static string GetDbNameFormCommandParam(XmlNode node)
+        private static string GetDbNameFromCommandParam(XmlNode node)
         {
             // Group 2 is the params value, which must be followed by a pipe; the lookahead keeps
             // the pipe out of the captured text.
