@@ -21,13 +21,13 @@ namespace Nortatra.Loodsman.Telegram.Bot.Controllers
     public class LoodsmanController : Controller
     {
         private ILogger<LoodsmanController> _logger;
-        private ILoodsmanBot _loodsmanbot;
+        private ILoodsmanBot _loodsmanBot;
 
         /// <inheritdoc />
         public LoodsmanController(IConfiguration configuration, ILogger<LoodsmanController> logger, ILoodsmanBot loodsmanBot)
         {
             _logger = logger;
-            _loodsmanbot = loodsmanBot;
+            _loodsmanBot = loodsmanBot;
         }
 
         // Передача публичного ключа
@@ -103,7 +103,7 @@ namespace Nortatra.Loodsman.Telegram.Bot.Controllers
                 var message = SerializeUtil.DeserializeFromString<NotificationMessage>(decryptedData);
 
                 _logger.LogInformation("Send message to telegram");
-                await _loodsmanbot.SendMessage(message);
+                await _loodsmanBot.SendMessage(message);
             }
             catch (Exception exception)
             {

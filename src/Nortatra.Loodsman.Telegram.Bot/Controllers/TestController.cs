@@ -9,21 +9,21 @@ namespace Nortatra.Loodsman.Telegram.Bot.Controllers
     [ApiController]
     public class TestController : Controller
     {
-        private ILoodsmanBot _pilotBot;
+        private ILoodsmanBot _loodsmanBot;
 
         /// <inheritdoc />
-        public TestController(ILoodsmanBot pilotBot)
+        public TestController(ILoodsmanBot loodsmanBot)
         {
-            _pilotBot = pilotBot;
+            _loodsmanBot = loodsmanBot;
         }
 
         [HttpPost, HttpGet]
         public async Task<string> Post()
         {
-            string botUserName = await _pilotBot.GetMyUserName();
+            string botUserName = await _loodsmanBot.GetMyUserName();
             Assembly assembly = Assembly.GetExecutingAssembly();
-            AssemblyName assmName = assembly.GetName();
-            return $"{assmName.Name} ver.{assmName.Version}; Bot user name: {botUserName}";
+            AssemblyName assemblyName = assembly.GetName();
+            return $"{assemblyName.Name} ver.{assemblyName.Version}; Bot user name: {botUserName}";
         }
     }
 }
