@@ -9,7 +9,6 @@ using Nortatra.Loodsman.NotificationService.Common.Models;
 using Nortatra.Loodsman.NotificationService.Common.Utils;
 using Nortatra.Loodsman.NotificationService.Telegram.Addon.Models;
 using Nortatra.Loodsman.NotificationService.Telegram.Addon.Providers;
-using Net = System.Net;
 
 namespace Nortatra.Loodsman.NotificationService.Telegram.Addon
 {
@@ -39,7 +38,7 @@ namespace Nortatra.Loodsman.NotificationService.Telegram.Addon
 
             try
             {
-                var mess = SerializeUtil.SerializeToString(notificationMessage);
+                var message = SerializeUtil.SerializeToString(notificationMessage);
                 using (var handler = new HttpClientHandler() { UseCookies = true, CookieContainer = new CookieContainer(), UseProxy = false })
                 {
                     SetProxy(settings, handler);
@@ -50,10 +49,10 @@ namespace Nortatra.Loodsman.NotificationService.Telegram.Addon
                         var rsa = await response.Content.ReadAsStringAsync();
                         var skey = Guid.NewGuid().ToString();
                         var keyData = RSAUtils.Encrypt(skey, rsa);
-                        using (ByteArrayContent content = new ByteArrayContent(System.Text.Encoding.Unicode.GetBytes(keyData)))
+                        using (ByteArrayContent content = new ByteArrayContent(Encoding.Unicode.GetBytes(keyData)))
                             (await client.PostAsync(settings.BotUrl + "/api/notify/key", content)).EnsureSuccessStatusCode();
-                        string code = AesEx.EncryptAes(mess, skey);
-                        using (ByteArrayContent content = new ByteArrayContent(System.Text.Encoding.Unicode.GetBytes(code)))
+                        string code = AesEx.EncryptAes(message, skey);
+                        using (ByteArrayContent content = new ByteArrayContent(Encoding.Unicode.GetBytes(code)))
                             (await client.PostAsync(settings.BotUrl + "/api/notify", content)).EnsureSuccessStatusCode();
                     }
                 }
@@ -102,7 +101,7 @@ namespace Nortatra.Loodsman.NotificationService.Telegram.Addon
                 }
                 else
                 {
-                    webProxy.Credentials = new Net.NetworkCredential(
+                    webProxy.Credentials = new NetworkCredential(
                         addonSettings.ProxyUser, AesEx.DecryptAes(addonSettings.ProxySecurePassword));
                 }
             }

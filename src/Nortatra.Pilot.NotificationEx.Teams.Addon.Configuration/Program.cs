@@ -118,8 +118,7 @@ namespace Nortatra.Pilot.NotificationEx.Teams.Addon.Configuration
             Console.Write(text);
             // ReadLine returns null when input is closed, and the Equals calls in Main would then
             // throw.
-            string value = Console.ReadLine();
-            return value;
+            return Console.ReadLine();
         }
 
         /// <summary>

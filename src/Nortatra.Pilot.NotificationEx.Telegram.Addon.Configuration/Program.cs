@@ -97,8 +97,7 @@ namespace Nortatra.Pilot.NotificationEx.Telegram.Addon.Configuration
         {
             Console.Write(text);
             // ReadLine returns null when input ends, and the Equals calls above would then throw.
-            var result = Console.ReadLine();
-            return result;
+            return Console.ReadLine();
         }
 
         private static string GetPasswordProperty(string text)

@@ -38,8 +38,7 @@ namespace Nortatra.Loodsman.NotificationService.Common.Utils
                 var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
                 using (var reader = XmlReader.Create(ms, settings))
                 {
-                    var notificationMessage = (NotificationMessage)serializer.Deserialize(reader);
-                    return notificationMessage;
+                    return (NotificationMessage)serializer.Deserialize(reader);
                 }
             }
             catch

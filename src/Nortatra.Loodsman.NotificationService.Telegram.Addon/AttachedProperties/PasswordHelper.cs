@@ -53,7 +53,7 @@ namespace Nortatra.Loodsman.NotificationService.Telegram.Addon.AttachedPropertie
             var passwordBox = sender as PasswordBox;
             passwordBox.PasswordChanged -= PasswordChanged;
 
-            if (!(bool)GetIsUpdating(passwordBox))
+            if (!GetIsUpdating(passwordBox))
             {
                 passwordBox.Password = (string)e.NewValue;
             }

@@ -76,7 +76,7 @@ namespace Nortatra.Loodsman.NotificationService.Telegram.Addon.ViewModels
                 SetProperty(() => Password, value,
                     () =>
                     {
-                        _securePassword = string.IsNullOrEmpty(value) ? null : value == null ? null : AesEx.EncryptAes(value);
+                        _securePassword = string.IsNullOrEmpty(value) ? null : AesEx.EncryptAes(value);
                     }
                 );
             }
