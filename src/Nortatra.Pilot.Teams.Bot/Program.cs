@@ -45,7 +45,7 @@ namespace Nortatra.Pilot.Teams.Bot
                 try
                 {
                     var context = services.GetRequiredService<ConversationsContext>();
-                    var result = context.Database.EnsureCreated();
+                    context.Database.EnsureCreated();
                 }
                 catch (Exception ex)
                 {

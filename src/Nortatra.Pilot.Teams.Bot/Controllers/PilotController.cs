@@ -89,7 +89,7 @@ namespace Nortatra.Pilot.Teams.Bot.Controllers
 
             MicrosoftAppCredentials credentials = new MicrosoftAppCredentials(_appId, _appPass);
 
-            string jwtToken = await credentials.GetTokenAsync();
+            await credentials.GetTokenAsync();
 
             using ConnectorClient connector = new ConnectorClient(new Uri(conversation.ServiceUrl), credentials);
 
@@ -112,8 +112,6 @@ namespace Nortatra.Pilot.Teams.Bot.Controllers
             activity.Conversation.Id = conversation.ConversationId;
 
             activity.TextFormat = "xml";
-
-            activity.Conversation.Id = conversation.ConversationId;
                       
             await connector.Conversations.SendToConversationAsync(activity.Conversation.Id, activity);
         }
