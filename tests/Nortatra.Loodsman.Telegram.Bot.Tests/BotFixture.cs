@@ -20,7 +20,7 @@ using Xunit;
 namespace Nortatra.Loodsman.Telegram.Bot.Tests
 {
     /// <summary>
-    /// The Bot API stand-in and the bot's own host (settings in the appsettings.json beside 010's dll), on free ports.
+    /// The Bot API stand-in and the bot's own host (settings in the appsettings.json beside Nortatra.Loodsman.Telegram.Bot.Common.dll), on free ports.
     /// </summary>
     public class BotFixture : IAsyncLifetime
     {
